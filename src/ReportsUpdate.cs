@@ -14,7 +14,7 @@ namespace Update2VersionBase
             string news;
             using (MemoryStream ms = new MemoryStream())
             {
-                using (XmlTextWriter writer = new XmlTextWriter(ms, Encoding.UTF8))
+                using (XmlTextWriter writer = new XmlTextWriter(ms, new UTF8Encoding()))
                 {
                     writer.WriteStartElement("Fields");
                     foreach (DataColumn col in dt.Columns)
