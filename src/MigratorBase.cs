@@ -98,12 +98,12 @@ namespace Update2VersionBase
                     catch (Exception e)
                     {
                         log.AppendLine(e.Message);
+                        log.AppendLine(item.Comments.ToString());
+                        log.AppendLine(String.Format("-------------End {0}----------------", item.Version));
                         throw new Exception(helperVersion.Version, e);
                     }
                     finally
                     {
-                        log.AppendLine(item.Comments.ToString());
-                        log.AppendLine(String.Format("-------------End {0}----------------", item.Version));
                         migratorLog.Log(log.ToString());
                     }
 
