@@ -31,7 +31,7 @@ namespace Update2VersionBase
                     }
                     writer.WriteEndElement();
                     writer.Flush();
-                    news = Encoding.UTF8.GetString(((MemoryStream)writer.BaseStream).ToArray());
+                    news = Encoding.UTF8.GetString(ms.ToArray());
                 }
             }
 
